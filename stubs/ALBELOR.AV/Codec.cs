@@ -36,7 +36,7 @@ namespace ALBELOR.AV
     private readonly string Arguments;
     private readonly int BytesPerUnit;
     private readonly IOManager IO;
-    private readonly MemoryStream Raw = new MemoryStream();
+    private readonly AVMemoryStream Raw = new AVMemoryStream();
 
     public AVEncoder(string format, string codec, AVSampleFormat sampleFormat, int sampleRate, AVChannelLayout* channelLayout, IOManager io)
     {
@@ -48,12 +48,12 @@ namespace ALBELOR.AV
 
     public void Write(byte* samples, long lengthInUnits)
     {
-      Raw.Write(new ReadOnlySpan<byte>(samples, (int)lengthInUnits * BytesPerUnit));
+      Raw.Write(samples, (int)lengthInUnits * BytesPerUnit);
     }
 
     public void Flush()
     {
-      var encoded = FFmpegProgram.Run(Raw.ToArray(), Arguments);
+      var encoded = FFmpegProgram.Run(Raw.GetBytes(), Arguments);
       IO.Open().Write(encoded, 0, encoded.Length);
     }
 
