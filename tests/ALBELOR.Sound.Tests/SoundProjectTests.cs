@@ -109,6 +109,9 @@ namespace ALBELOR.Sound.Tests
       Assert.True(project.Save(path));
       Assert.Single(Directory.GetFiles(Path.GetDirectoryName(path)), f => Regex.IsMatch(f, @"song\.proj\.\d{12}$"));
       Assert.True(File.Exists(Path.ChangeExtension(path, ".0003")));
+
+      project.Clips[0].Start = 1;
+      Assert.True(project.Save());
     }
 
     [Theory]

@@ -1030,7 +1030,7 @@ namespace ALBELOR.Sound
 
       foreach (var clip in Clips)
       {
-        if (originalClips.FirstOrDefault(c => c.Length == clip.Length && c.Position == clip.Position && c.Data.Id == clip.Data.Id) == null)
+        if (originalClips.FirstOrDefault(c => c.Start == clip.Start && c.Length == clip.Length && c.Position == clip.Position && c.Data.Id == clip.Data.Id) == null)
           return true;
       }
 
