@@ -117,10 +117,10 @@ namespace ALBELOR.Sound
       _Bytes = rawBytes;
       _Length = TotalLength;      
 
-      byte[] procesedBytes = rawBytes;
+      byte[] processedBytes = rawBytes;
       if (compression == CompressionType.AAC)
       {
-        procesedBytes = CompressAAC(procesedBytes, sampleRate, channels );
+        processedBytes = CompressAAC(processedBytes, sampleRate, channels );
       }      
 
       if( data != null && data.Data != null )
@@ -129,7 +129,7 @@ namespace ALBELOR.Sound
       }
 
       Data = data ?? new SoundData();
-      Data.Data = procesedBytes;
+      Data.Data = processedBytes;
     }
 
     public static unsafe byte[] CompressAAC(byte[] samples, int sampleRate, int channels)
@@ -551,18 +551,18 @@ namespace ALBELOR.Sound
         // split clips, duplicate and set positions
         var clonedClip = dataClip.Clone();
 
-        var toasplit = (int)(position - dataClip.Position);
-        dataClip.Length = toasplit;
-        clonedClip.Length -= toasplit;
+        var splitAt = (int)(position - dataClip.Position);
+        dataClip.Length = splitAt;
+        clonedClip.Length -= splitAt;
 
-        clonedClip.Start = clonedClip.Start + toasplit;
+        clonedClip.Start = clonedClip.Start + splitAt;
         clonedClip._Position = position;
 
         int idxinsert = idxSplit + 1;
         Clips.Insert(idxinsert, clonedClip);
 
         if (DetailedDebug)
-          System.Diagnostics.Trace.WriteLine("soundproject split @" + position + " clip#" + idxSplit + " start:" + dataClip.Position + " split@" + toasplit);
+          System.Diagnostics.Trace.WriteLine("soundproject split @" + position + " clip#" + idxSplit + " start:" + dataClip.Position + " split@" + splitAt);
 
         return idxinsert;
       }
@@ -620,23 +620,23 @@ namespace ALBELOR.Sound
       if (string.IsNullOrEmpty(projectFilePath) || !System.IO.File.Exists(projectFilePath))
         return null;
 
-      SoundProject info = null;
+      SoundProject project = null;
       var ser = new System.Runtime.Serialization.DataContractSerializer(typeof(SoundProject));
       using (var readStream = new System.IO.FileStream(projectFilePath, FileMode.Open, FileAccess.Read))
       {
-        info = (SoundProject)ser.ReadObject(readStream);
+        project = (SoundProject)ser.ReadObject(readStream);
       }
 
-      info.ProjectPath = projectFilePath;
+      project.ProjectPath = projectFilePath;
 
       if (withData)
       {
-        info.LoadClipData();
+        project.LoadClipData();
       }
 
-      info.CalcPositions();
+      project.CalcPositions();
 
-      return info;
+      return project;
     }
 
     private void LoadClipData()
