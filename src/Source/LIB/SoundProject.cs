@@ -106,7 +106,7 @@ namespace ALBELOR.Sound
       None,
       
       /// <summary>
-      /// Advanced Audio Codec (mp4 video container is overkill but mk4a audio container is not always supported)
+      /// Advanced Audio Codec (mp4 video container is overkill but m4a audio container is not always supported)
       /// </summary>
       AAC
     }
