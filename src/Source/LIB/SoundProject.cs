@@ -431,8 +431,7 @@ namespace ALBELOR.Sound
           return 0;
 
         var lastclip = Clips[count - 1];
-        long length = lastclip.Position + lastclip.Length;
-        return length;
+        return lastclip.Position + lastclip.Length;
       }
     }
 
@@ -604,15 +603,13 @@ namespace ALBELOR.Sound
       if (last < 0) // empty
         return -1;
 
-      var idx = Clips.BinaryFindIndex(clip =>
+      return Clips.BinaryFindIndex(clip =>
       {
         int cmp = clip.Position.CompareTo(position);
         if (cmp == -1 && clip.Position + clip.Length > position)
           cmp = 0;
         return cmp;
       }, 0, last);
-
-      return idx;
     }
 
     public static SoundProject Load(string projectFilePath, bool withData = true )
@@ -620,7 +617,7 @@ namespace ALBELOR.Sound
       if (string.IsNullOrEmpty(projectFilePath) || !System.IO.File.Exists(projectFilePath))
         return null;
 
-      SoundProject project = null;
+      SoundProject project;
       var ser = new System.Runtime.Serialization.DataContractSerializer(typeof(SoundProject));
       using (var readStream = new System.IO.FileStream(projectFilePath, FileMode.Open, FileAccess.Read))
       {
@@ -788,8 +785,7 @@ namespace ALBELOR.Sound
           // handle only changed, no change only if last file with this id has been saved, old system
           if (onlyChanges && LastSavedFiles != null)
           {
-            string lastFpath = null;
-            if (LastSavedFiles.TryGetValue(id, out lastFpath))
+            if (LastSavedFiles.TryGetValue(id, out var lastFpath))
             {
               if (lastFpath == fpath)
                 save = false;
